@@ -1,0 +1,129 @@
+namespace Zentanex.Unity.Communication.Client.Contracts
+{
+    using System.IO;
+    using System.Linq;
+    using System;
+
+    public class ZentanexMessage : MessageBase
+    {
+        public ZentanexMessage()
+        {
+        }
+
+        public ZentanexMessage(byte[] buffer) : base(buffer)
+        {
+        }
+
+        public string CommandName { get; set; }
+
+        public override byte[] ToArray()
+        {
+            if (string.IsNullOrEmpty(CommandName))
+            {
+                throw new Exception("协议名不能为空！");
+            }
+
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(ms);
+            bw.Write(CommandName);
+
+            foreach (var prop in this.Properties)
+            {
+                bw.Write(prop.Key);
+                if (prop.Value is byte)
+                {
+                    bw.Write((byte)0);
+                    bw.Write((byte)prop.Value);
+                }
+                else if (prop.Value is bool)
+                {
+                    bw.Write((byte)1);
+                    bw.Write((bool)prop.Value);
+                }
+                else if (prop.Value is short)
+                {
+                    bw.Write((byte)2);
+                    bw.Write((short)prop.Value);
+                }
+                else if (prop.Value is int)
+                {
+                    bw.Write((byte)3);
+                    bw.Write((int)prop.Value);
+                }
+                else if (prop.Value is long)
+                {
+                    bw.Write((byte)4);
+                    bw.Write((long)prop.Value);
+                }
+                else if (prop.Value is float)
+                {
+                    bw.Write((byte)5);
+                    bw.Write((float)prop.Value);
+                }
+                else if (prop.Value is double)
+                {
+                    bw.Write((byte)6);
+                    bw.Write((double)prop.Value);
+                }
+                else if (prop.Value is string)
+                {
+                    bw.Write((byte)7);
+                    bw.Write(prop.Value.ToString());
+                }
+            }
+            byte[] buffer = ms.ToArray();
+            ms.Close();
+            bw.Close();
+
+            byte[] b0 = BitConverter.GetBytes((short)buffer.Length);
+            byte[] b1 = b0.Concat(buffer).ToArray();
+
+            return b1;
+        }
+
+        protected override void FillProperties(byte[] buffer)
+        {
+            using (MemoryStream ms = new MemoryStream(buffer))
+            {
+                ms.Position = 0;
+                using (BinaryReader br = new BinaryReader(ms))
+                {
+                    this.CommandName = br.ReadString();
+                    while (ms.Position != ms.Length)
+                    {
+                        string key = br.ReadString();
+                        DataTypes type = (DataTypes)br.ReadByte();
+                        switch (type)
+                        {
+                            case DataTypes.BYTE:
+                                this.Properties.Add(key, br.ReadByte());
+                                break;
+                            case DataTypes.BOOL:
+                                this.Properties.Add(key, br.ReadBoolean());
+                                break;
+                            case DataTypes.SHORT:
+                                this.Properties.Add(key, br.ReadInt16());
+                                break;
+                            case DataTypes.INT:
+                                this.Properties.Add(key, br.ReadInt32());
+                                break;
+                            case DataTypes.LONG:
+                                this.Properties.Add(key, br.ReadInt64());
+                                break;
+                            case DataTypes.FLOAT:
+                                this.Properties.Add(key, br.ReadSingle());
+                                break;
+                            case DataTypes.DOUBLE:
+                                this.Properties.Add(key, br.ReadDouble());
+                                break;
+                            case DataTypes.STRING:
+                               string  s = br.ReadString();
+                                this.Properties.Add(key, s);
+                                break;
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zentanex.Unity.Communication.Client{
+    using System;
+
+    using Zentanex.Unity.Communication.Client.Contracts;
+
+    public class NewSocketMessageEventArgs:EventArgs{
+        public object Message { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zentanex.Unity.Communication.Client{
+    using System;
+    using System.Net.Sockets;
+
+    public class SocketErrorEventArgs:EventArgs{
+        public SocketError SocketError { get; set; }
+    }
+
+}
