@@ -11,6 +11,7 @@ namespace Zentanex.Unity.Communication.Client.Models
     using Zentanex.Unity.Communication.Client.Contracts;
     using Zentanex.Unity.Communication.Client.Internals;
     using Zentanex.Unity.Communication.Client;
+    using WebRequestMethods = Zentanex.Unity.Communication.Client.WebRequestMethods;
 
     public class HttpRequest : IDisposable, IMessage
     {

@@ -94,7 +94,7 @@ namespace Zentanex.DataService
                         foreach (var entitySet in entitySets)
                         {
                             List<DataEntity> insertList = entitySet.Where(entity => entity.State == EntityState.Added).ToList();
-                            List<DataEntity> updateList = entitySet.Where(entity => entity.State == EntityState.Modified).ToList();
+                            List<DataEntity> updateList = entitySet.Where(entity => entity.State == EntityState.Changed).ToList();
                             List<DataEntity> deletedList = entitySet.Where(entity => entity.State == EntityState.Deleted).ToList();
 
                             DataServiceDataAdapter adapter = dataAdapters[entitySet.First().TableName];

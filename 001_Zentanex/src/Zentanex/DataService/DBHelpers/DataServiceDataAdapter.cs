@@ -247,13 +247,13 @@ namespace Zentanex.DataService.DBHelpers
                     case QueryType.NotEqualsTo:
                         dynRows = QueryNotEqualsTo(dynRows, item);
                         break;
-                    case QueryType.AscendingOrderBy:
+                    case QueryType.OrderBy:
                         // Sorting uses the default comparer on the boxed cell values, so every
                         // value in the column has to be of one comparable type. A DBNull in a
                         // column of another type makes the comparison throw.
                         dynRows = dynRows.OrderBy(row => row[item.Key]);
                         break;
-                    case QueryType.DescendingOrderBy:
+                    case QueryType.OrderByDesc:
                         dynRows = dynRows.OrderByDescending(row => row[item.Key]);
                         break;
                     case QueryType.Take:
