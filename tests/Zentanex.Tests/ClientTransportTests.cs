@@ -32,7 +32,7 @@ namespace Zentanex.Tests
         {
             var client = CommunicationManager.CreateInstance().ConnectTcp(IPAddress.Loopback, Loopback.StartEcho());
             ZentanexMessage received = null;
-            client.ConnectionStateChanged += (s, e) =>
+            EventHandler send = (s, e) =>
             {
                 var message = new ZentanexMessage { CommandName = "Move" };
                 message.Properties.Add("x", 42);
@@ -40,6 +40,11 @@ namespace Zentanex.Tests
                 client.SendMessage(message);
             };
             client.NewMessage += (s, e) => received = (ZentanexMessage)e.Message;
+            // ConnectTcp starts connecting before it returns, so on loopback the connection may
+            // already stand when the handler is attached.
+            client.ConnectionStateChanged += send;
+            if (client.Connected)
+                send(client, EventArgs.Empty);
 
             Loopback.Pump(() => received != null);
             Assert.Equal("Move", received.CommandName);
@@ -51,8 +56,9 @@ namespace Zentanex.Tests
         public void TcpConnectionToAClosedPortRaisesSocketError()
         {
             SocketErrorEventArgs error = null;
-            var client = CommunicationManager.CreateInstance().ConnectTcp(IPAddress.Loopback, Loopback.FreePort());
+            var client = new SocketClient();
             client.SocketErrorOccured += (s, e) => error = e;
+            client.Connect(IPAddress.Loopback, Loopback.FreePort());
             Loopback.Pump(() => error != null);
             Assert.NotEqual(System.Net.Sockets.SocketError.Success, error.SocketError);
         }
