@@ -114,6 +114,10 @@ namespace Zentanex.DataService
 
                     break;
 
+                case "CreateDataSet":
+                    result.Result = dbHelper.CreateDataSet(ConnectionString, package.CommandText, null);
+                    break;
+
                 case "GetSchema":
                     new DataSet();
                     StringBuilder dataBuilder = new StringBuilder();

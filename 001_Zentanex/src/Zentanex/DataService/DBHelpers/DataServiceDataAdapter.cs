@@ -62,13 +62,13 @@ namespace Zentanex.DataService.DBHelpers
             // no difference to them.
             adpt.InsertCommand = commandBuilder.GetInsertCommand(true);
 
-            this.storeWinsUpdateCommand = commandBuilder.GetUpdateCommand(true);
-            this.storeWinsDeleteCommand = commandBuilder.GetDeleteCommand(true);
-            // Store-wins commands are taken before this switch, so their WHERE clause compares
+            // The builder hands back and rebuilds one command object per statement, so the
+            // store-wins commands are copies taken before this switch: their WHERE clause compares
             // every original column value and an update or delete fails with a concurrency error
             // when the stored row has changed since the fill. Commands taken after it compare only
-            // the key columns, so the client's values overwrite whatever is stored. Swapping these
-            // lines would make both pairs behave alike.
+            // the key columns, so the client's values overwrite whatever is stored.
+            this.storeWinsUpdateCommand = (DbCommand)((ICloneable)commandBuilder.GetUpdateCommand(true)).Clone();
+            this.storeWinsDeleteCommand = (DbCommand)((ICloneable)commandBuilder.GetDeleteCommand(true)).Clone();
             commandBuilder.ConflictOption = ConflictOption.OverwriteChanges;
             this.clientWinsUpdateCommand = commandBuilder.GetUpdateCommand(true);
             this.clientWinsDeleteCommand = commandBuilder.GetDeleteCommand(true);
@@ -146,11 +146,10 @@ namespace Zentanex.DataService.DBHelpers
                     break;
             }
 
-            // Every row found for any entity is assigned every property of every entity. With more
-            // than one entity the last entity's values end up in all matched rows.
-            IEnumerable<DataRow> rows = FindRows(updateEntities);
+            // Each entity's properties are written to the rows found for that entity alone.
             foreach (DataEntity item in updateEntities)
             {
+                IEnumerable<DataRow> rows = FindRows(new List<DataEntity> { item });
                 foreach (var prop in item.Properties)
                 {
                     foreach (DataRow row in rows)
@@ -208,14 +207,16 @@ namespace Zentanex.DataService.DBHelpers
             // 根据queryData查询出rows集合
             IEnumerable<DataRow> rows = QueryRows(query);
 
-            // 将rows集合转换为DataTable对象
-            DataTable target = rows.CopyToDataTable();
+            // 将rows集合转换为DataTable对象; a query that matches no row gives an empty table
+            DataTable target = schemaTable.Clone();
+            rows.CopyToDataTable(target, LoadOption.OverwriteChanges);
 
             // 查询合并的queryData
             foreach (DataQuery innerQuery in query.MergedQueries)
             {
                 IEnumerable<DataRow> innerRows = QueryRows(innerQuery);
-                System.Data.DataTable inner = innerRows.CopyToDataTable();
+                System.Data.DataTable inner = schemaTable.Clone();
+                innerRows.CopyToDataTable(inner, LoadOption.OverwriteChanges);
                 target.Merge(inner);
             }
             DataSet ds = new DataSet();
