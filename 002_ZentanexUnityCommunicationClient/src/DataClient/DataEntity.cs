@@ -117,6 +117,8 @@ namespace Zentanex.Unity.Communication.Client.DataClient
         /// </summary>
         public void AcceptChanges()
         {
+            foreach (DataProperty property in this.properties)
+                property.OriginalValue = property.Value;
             this.isNew = false;
             this.state = EntityState.Unchanged;
         }
