@@ -20,10 +20,23 @@ namespace Zentanex.Tests
     {
         private const string Site = "http://127.0.0.1:18080";
         private readonly Process serve;
+        private readonly string root = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>A game's own entity set, loading through the protected LoadAsync with a command text.</summary>
+        private class CommandEntitySet : DataEntitySet
+        {
+            public CommandEntitySet(DataContext context, DataTable schemaTable) : base(context, schemaTable)
+            {
+            }
+
+            public void Load(Action done, string commandText)
+            {
+                LoadAsync(done, commandText, null);
+            }
+        }
 
         public ExampleTests()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Zentanex.slnx")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             serve = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, "example/serve")) { UseShellExecute = false });
@@ -62,6 +75,7 @@ namespace Zentanex.Tests
             DataEntitySet players = null;
             context.SchemaLoadCompleted += (s, e) => players = context.Tables["Players"];
             Loopback.Pump(() => players != null, 60);
+            Assert.Contains("data service answers", new WebClient().DownloadString(Site + "/Default.aspx"));
 
             bool loaded = false;
             players.LoadAsync(() => loaded = true, new DataQuery().GreaterThan("Score", 15));
@@ -87,6 +101,14 @@ namespace Zentanex.Tests
             players.LoadAsync(() => loaded = true);
             Loopback.Pump(() => loaded);
             Assert.Equal(new[] { 1, 2, 4 }, Ids(players));
+
+            var schema = new DataSet();
+            schema.ReadXmlSchema(Path.Combine(root, "example/site/Players.xsd"));
+            var byCommand = new CommandEntitySet(context, schema.Tables["Players"]);
+            loaded = false;
+            byCommand.Load(() => loaded = true, "select * from Players where Id > 1");
+            Loopback.Pump(() => loaded);
+            Assert.Equal(new[] { 2, 4 }, Ids(byCommand));
 
             string error = null;
             manager.CreateDataContext(Site + "/Missing.aspx").Error += (s, e) => error = e.Message;
