@@ -132,8 +132,8 @@ namespace Zentanex.Unity.Communication.Client
         private void StartListen()
         {
             // On success the handler re-arms itself with the same receiveArgs, so one receive is
-            // outstanding at a time. Once the socket no longer reports connected, it stops
-            // re-arming.
+            // outstanding at a time. A 0-byte receive means the peer has closed: the socket is
+            // closed and ConnectionStateChanged is raised instead of re-arming.
             receiveArgs.Completed += new EventHandler<SocketAsyncEventArgs>((sender, e) =>
                 {
                     if (e.SocketError == SocketError.Success)
@@ -141,7 +141,15 @@ namespace Zentanex.Unity.Communication.Client
                         var messages = packageManager.AddToQueue(e.Buffer,0, e.BytesTransferred);
                         foreach (var message in messages)
                             messageQueue.Enqueue(message);
-                        if (clientSocket.Connected)
+                        if (e.BytesTransferred == 0)
+                        {
+                            Disconnect();
+                            if (ConnectionStateChanged != null)
+                            {
+                                ConnectionStateChanged(this, new EventArgs());
+                            }
+                        }
+                        else if (clientSocket.Connected)
                         {
                             clientSocket.ReceiveAsync(receiveArgs);
                         }

@@ -28,6 +28,10 @@ public class UnityCommunicationManager : MonoBehaviour
     public void Update()
     {
         this.cm.Update();
+        if (SceneUpdate != null)
+        {
+            SceneUpdate(this, new EventArgs());
+        }
     }
 
     public SocketClient ConnectTcp(IPAddress ip, int port)

@@ -64,6 +64,17 @@ namespace Zentanex.Tests
         }
 
         [Fact]
+        public void TcpPeerThatClosesEndsTheConnectionAndRaisesConnectionStateChanged()
+        {
+            bool closed = false;
+            var client = new SocketClient();
+            client.ConnectionStateChanged += (s, e) => closed = closed || !client.Connected;
+            client.Connect(IPAddress.Loopback, Loopback.StartClosing());
+            Loopback.Pump(() => closed);
+            Assert.False(client.Connected);
+        }
+
+        [Fact]
         public void HttpGetHandsStringBytesAndXmlAndA404RaisesErrorWithTheBody()
         {
             string url = "http://127.0.0.1:" + Loopback.StartHttp((path, body) =>
@@ -116,8 +127,13 @@ namespace Zentanex.Tests
             string url = "http://127.0.0.1:" + Loopback.StartHttp((path, body) => Answer(200, png)) + "/face.png";
             var manager = UnityCommunicationManager.CreateInstance();
             Texture2D texture = null;
+            int frames = 0;
+            EventHandler onFrame = (s, e) => frames++;
+            UnityCommunicationManager.SceneUpdate += onFrame;
             manager.GetHttpClient().BeginGetHttpContent(url, (Texture2D t) => texture = t);
             Loopback.Pump(() => { manager.Update(); return texture != null; });
+            UnityCommunicationManager.SceneUpdate -= onFrame;
+            Assert.NotEqual(0, frames);
             Assert.Equal(300, texture.width);
             Assert.Equal(150, texture.height);
         }

@@ -82,6 +82,9 @@ namespace Zentanex.Tests
             Loopback.Pump(() => loaded);
             Assert.Equal(new[] { 2, 3 }, Ids(players));
             Assert.True(players.Entities.First().Properties["Id"].IsPrimaryKey);
+            var copy = new DataEntity[3];
+            players.CopyTo(copy, 1);
+            Assert.Equal(new DataEntity[] { null }.Concat(players.Entities), copy);
 
             DataEntity dan = players.NewEntity();
             dan["Id"] = 4;

@@ -48,6 +48,12 @@ namespace Zentanex.Tests
             });
         }
 
+        /// <summary>Accepts each connection and closes it at once.</summary>
+        public static int StartClosing()
+        {
+            return Serve(stream => { });
+        }
+
         /// <summary>Answers each request with the status and body that the route gives for its path and body.</summary>
         public static int StartHttp(Func<string, byte[], Tuple<int, byte[]>> route)
         {

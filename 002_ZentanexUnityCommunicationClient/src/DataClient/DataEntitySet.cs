@@ -153,7 +153,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
 
         public void CopyTo(DataEntity[] array, int arrayIndex)
         {
-            array = this.list.Skip(arrayIndex).ToArray();
+            this.list.CopyTo(array, arrayIndex);
         }
 
         public int Count
