@@ -43,10 +43,11 @@ namespace Zentanex.Unity.Communication.Client
         }
         #endregion
         /// <summary>
-        /// Filled by the receive completion and drained in CommunicationManager_SceneUpdate. Only
-        /// whole messages returned by the package manager are queued.
+        /// Filled by the receive completion and drained in CommunicationManager_SceneUpdate, which
+        /// run on different threads, so the queue is synchronized. Only whole messages returned by
+        /// the package manager are queued.
         /// </summary>
-        private Queue messageQueue = new Queue();
+        private Queue messageQueue = Queue.Synchronized(new Queue());
         public Queue Message { get { return messageQueue; } }
         #region Constructor
         public SocketClient()
@@ -85,7 +86,9 @@ namespace Zentanex.Unity.Communication.Client
         {
             connectArgs.Completed += new EventHandler<SocketAsyncEventArgs>(connectArgs_Completed);
             connectArgs.RemoteEndPoint = new IPEndPoint(ip, port);
-            clientSocket.ConnectAsync(connectArgs);
+            // A connect that completes at once raises no Completed, so its handler is called here.
+            if (!clientSocket.ConnectAsync(connectArgs))
+                connectArgs_Completed(this, connectArgs);
         }
 
         public void Disconnect()
@@ -118,8 +121,9 @@ namespace Zentanex.Unity.Communication.Client
         private void CommunicationManager_SceneUpdate(object sender, EventArgs e)
         {
             // While no NewMessage handler is attached, messages stay queued. They are delivered on
-            // the first scene update after one subscribes.
-            while (messageQueue.Count != 0 && NewMessage != null)
+            // the first scene update after one subscribes. A client disposed by an earlier handler
+            // of the same update has no queue left.
+            while (messageQueue != null && messageQueue.Count != 0 && NewMessage != null)
             {
                 var message = messageQueue.Dequeue();
                 NewMessage(this, new NewSocketMessageEventArgs { Message = message });
@@ -133,8 +137,10 @@ namespace Zentanex.Unity.Communication.Client
         {
             // On success the handler re-arms itself with the same receiveArgs, so one receive is
             // outstanding at a time. A 0-byte receive means the peer has closed: the socket is
-            // closed and ConnectionStateChanged is raised instead of re-arming.
-            receiveArgs.Completed += new EventHandler<SocketAsyncEventArgs>((sender, e) =>
+            // closed and ConnectionStateChanged is raised instead of re-arming. A receive that
+            // completes at once raises no Completed, so its handler is queued to the thread pool.
+            EventHandler<SocketAsyncEventArgs> received = null;
+            received = (sender, e) =>
                 {
                     if (e.SocketError == SocketError.Success)
                     {
@@ -149,9 +155,9 @@ namespace Zentanex.Unity.Communication.Client
                                 ConnectionStateChanged(this, new EventArgs());
                             }
                         }
-                        else if (clientSocket.Connected)
+                        else if (clientSocket.Connected && !clientSocket.ReceiveAsync(receiveArgs))
                         {
-                            clientSocket.ReceiveAsync(receiveArgs);
+                            ThreadPool.QueueUserWorkItem(state => received(this, receiveArgs));
                         }
                     }
                     else
@@ -159,9 +165,11 @@ namespace Zentanex.Unity.Communication.Client
                         RaiseSocketError(e.SocketError);
                         Disconnect();
                     }
-                });
+                };
+            receiveArgs.Completed += received;
             receiveArgs.SetBuffer(receiveBuffer, 0, receiveBuffer.Length);
-            clientSocket.ReceiveAsync(receiveArgs);
+            if (!clientSocket.ReceiveAsync(receiveArgs))
+                received(this, receiveArgs);
         }
         #endregion
         #region Send
@@ -183,9 +191,9 @@ namespace Zentanex.Unity.Communication.Client
             // sendArgs is shared, so each call replaces the buffer. When the socket is not
             // connected, nothing is sent and no error is raised.
             sendArgs.SetBuffer(buffer, 0, buffer.Length);
-            if (clientSocket.Connected)
+            if (clientSocket.Connected && !clientSocket.SendAsync(sendArgs))
             {
-                clientSocket.SendAsync(sendArgs);
+                sendArg_Completed(this, sendArgs);
             }
         }
 
@@ -213,12 +221,13 @@ namespace Zentanex.Unity.Communication.Client
         #endregion
         #region Members of IDisposable
         /// <summary>
-        /// Closes the socket, then releases the event args, the buffer and the message queue. The
-        /// instance cannot be used afterwards.
+        /// Closes the socket, leaves the scene update, then releases the event args, the buffer and
+        /// the message queue. The instance cannot be used afterwards.
         /// </summary>
         public void Dispose()
         {
             Disconnect();
+            CommunicationManager.SceneUpdate -= CommunicationManager_SceneUpdate;
 
             connectArgs.Dispose();
             sendArgs.Dispose();

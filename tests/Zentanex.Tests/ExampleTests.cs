@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -29,9 +30,9 @@ namespace Zentanex.Tests
             {
             }
 
-            public void Load(Action done, string commandText)
+            public void Load(Action done, string commandText, Dictionary<string, object> parameters)
             {
-                LoadAsync(done, commandText, null);
+                LoadAsync(done, commandText, parameters);
             }
         }
 
@@ -109,7 +110,7 @@ namespace Zentanex.Tests
             schema.ReadXmlSchema(Path.Combine(root, "example/site/Players.xsd"));
             var byCommand = new CommandEntitySet(context, schema.Tables["Players"]);
             loaded = false;
-            byCommand.Load(() => loaded = true, "select * from Players where Id > 1");
+            byCommand.Load(() => loaded = true, "select * from Players where Id > @id", new Dictionary<string, object> { { "@id", 1 } });
             Loopback.Pump(() => loaded);
             Assert.Equal(new[] { 2, 4 }, Ids(byCommand));
 

@@ -70,6 +70,10 @@ namespace Zentanex.Unity.Communication.Client.Contracts
                     bw.Write((byte)7);
                     bw.Write(prop.Value.ToString());
                 }
+                else
+                {
+                    throw new NotSupportedException("属性 " + prop.Key + " 的值不是可发送的类型！");
+                }
             }
             byte[] buffer = ms.ToArray();
             ms.Close();

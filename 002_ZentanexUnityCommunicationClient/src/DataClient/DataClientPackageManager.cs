@@ -32,18 +32,20 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                 {
                     line = tr.ReadLine();
                     if (line != null)
-                        response.Headers.Add(line.Split(':')[0].ToLower(), line.Split(':')[1]);
+                        // A repeated header keeps its last value; a value may hold colons.
+                        response.Headers[line.Substring(0, line.IndexOf(':')).ToLower()] = line.Substring(line.IndexOf(':') + 1);
                 }
-                int contentlength = int.Parse(response.Headers["content-length"]);
-                if (i0 + contentlength + 4 > buffer.Length)
+                byte[] body;
+                int end = HttpPackageManager.ReadBody(buffer, i0 + 4, response.Headers, out body);
+                if (end == -1)
                 {
                     break;
                 }
-                response.Data = buffer.Skip(i0 + 4).Take(contentlength).ToArray();
+                response.Data = body;
 
                 responselist.Add(response);
 
-                for (int i = 0; i < i0 + contentlength + 4; i++)
+                for (int i = 0; i < end; i++)
                 {
                     this.messageQueue.Dequeue();
                 }

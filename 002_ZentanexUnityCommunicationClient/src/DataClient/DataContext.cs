@@ -154,11 +154,11 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                 {
                     this.tables.Add(dataTable.TableName, new DataEntitySet(this, dataTable, false));
                 }
+                this.SchemaLoaded = true;
                 if (this.schemaLoadCompletedHandler != null)
                 {
                     this.schemaLoadCompletedHandler(this, new EventArgs());
                 }
-                this.SchemaLoaded = true;
             };
             this.SendMessage(data, callback);
         }

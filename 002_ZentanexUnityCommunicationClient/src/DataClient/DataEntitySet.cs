@@ -47,6 +47,14 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             DataServicePackage package = new DataServicePackage();
             package.Command = "CreateDataSet";
             package.CommandText = commandText;
+            // The parameters travel as a property set: each name with its value.
+            if (parameters != null)
+            {
+                DataPropertySet parameterSet = new DataPropertySet();
+                foreach (KeyValuePair<String, Object> parameter in parameters)
+                    parameterSet.Add(new DataProperty(parameter.Key, parameter.Value));
+                package.Result = new ResultInfo() { AdditionalData = parameterSet.ToArray() };
+            }
             this.currentContext.SendMessage(package, (result) => 
             {
                 this.MerageTable(result);

@@ -2,6 +2,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
 {
     using System.IO;
     using System.Runtime.Serialization.Formatters.Binary;
+    using Zentanex.Unity.Communication.Client.Internals;
     public class DataProperty
     { 
         private bool isPrimaryKey = false;
@@ -56,7 +57,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                     int originalValueLength = br.ReadInt32();
                     if (originalValueLength != 0)
                     {
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter { Binder = TypeListBinder.Values };
                         byte[] bytes = new byte[originalValueLength];
                         br.Read(bytes, 0, bytes.Length);
                         MemoryStream ms1 = new MemoryStream(bytes);
@@ -67,7 +68,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                     int valueLength = br.ReadInt32();
                     if (valueLength != 0)
                     {
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter { Binder = TypeListBinder.Values };
                         byte[] bytes = new byte[valueLength];
                         br.Read(bytes, 0, bytes.Length);
                         MemoryStream ms1 = new MemoryStream(bytes);

@@ -52,7 +52,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return properties.AsEnumerable().GetEnumerator();
+            return properties.Values.GetEnumerator();
         }
 
         public DataProperty this[string columnName]

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using Zentanex.Unity.Communication.Client.Internals;
 
 namespace Zentanex.Unity.Communication.Client.DataClient
 {
@@ -66,7 +67,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                     {
                         Byte[] buf = new Byte[length];
                         reader.Read(buf, 0, buf.Length);
-                        BinaryFormatter formatter = new BinaryFormatter();
+                        BinaryFormatter formatter = new BinaryFormatter { Binder = TypeListBinder.Values };
                         MemoryStream stream = new MemoryStream(buf);
                         data.Value = formatter.Deserialize(stream);
                         stream.Close();

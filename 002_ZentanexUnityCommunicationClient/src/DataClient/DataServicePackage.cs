@@ -1,9 +1,11 @@
 namespace Zentanex.Unity.Communication.Client.DataClient
 {
     using System;
+    using System.Data;
     using System.IO;
     using System.Runtime.Serialization.Formatters.Binary;
     using Zentanex.Unity.Communication.Client.Contracts;
+    using Zentanex.Unity.Communication.Client.Internals;
     using Zentanex.Unity.Communication.Client.Models;
 
     /// <summary>
@@ -21,9 +23,15 @@ namespace Zentanex.Unity.Communication.Client.DataClient
 
         public ResultInfo Result { get; set; }
 
+        /// <summary>
+        /// An answer's AdditionalData may be a DataSet. Create reads a client's package for the
+        /// service, whose AdditionalData is only ever bytes, so it admits no type at all.
+        /// </summary>
+        private TypeListBinder additionalDataBinder = new TypeListBinder(typeof(DataSet), typeof(Version));
+
         public static DataServicePackage Create(byte[] buffer)
         {
-            DataServicePackage package = new DataServicePackage();
+            DataServicePackage package = new DataServicePackage { additionalDataBinder = new TypeListBinder() };
             package.FillData(buffer);
             return package;
         }
@@ -46,7 +54,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                         int length = br.ReadInt32();
                         if (length != 0)
                         {
-                            BinaryFormatter bf = new BinaryFormatter();
+                            BinaryFormatter bf = new BinaryFormatter { Binder = this.additionalDataBinder };
                             MemoryStream ms1 = new MemoryStream(br.ReadBytes(length));
                             this.Result.AdditionalData = bf.Deserialize(ms1);
                             ms1.Close();

@@ -141,8 +141,18 @@ namespace Zentanex.Unity.Communication.Client.Models
                 }
             };
 
+            // A failed connection or send is answered on the next scene update, as a response with
+            // status 0 and no body. A request is answered once.
+            socketClient.SocketErrorOccured += (object s, SocketErrorEventArgs e) =>
+            {
+                if (!this.finished)
+                    socketClient.Message.Enqueue(new HttpResponse { Data = new byte[0] });
+            };
+
             socketClient.NewMessage += (object s, NewSocketMessageEventArgs e) =>
             {
+                if (this.finished)
+                    return;
                 if (responseCallback != null)
                 {
                     HttpResponse r = e.Message as HttpResponse;
@@ -164,7 +174,7 @@ namespace Zentanex.Unity.Communication.Client.Models
             string[] addrs = Url.Remove(0, 7).Split('/');
 
             string host = addrs[0];
-            string relateAddr = Url.Remove(0, 7).Replace(host, "");
+            string relateAddr = "/" + string.Join("/", addrs.Skip(1).ToArray());
 
             string format = "";
 
@@ -204,7 +214,9 @@ namespace Zentanex.Unity.Communication.Client.Models
         }
 
         public void Dispose()
-        { 
+        {
+            CommunicationManager.SceneUpdate -= SceneUpdate;
+            socketClient.Dispose();
         }
     }
 

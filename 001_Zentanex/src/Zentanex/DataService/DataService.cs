@@ -21,7 +21,10 @@ namespace Zentanex.DataService
         private DataSet typedDataSet;
         private Dictionary<string, DataServiceDataAdapter> dataAdapters = new Dictionary<string, DataServiceDataAdapter>();
         private static System.Web.UI.Page currentHostPage;
-        private static DataService service;
+        /// <summary>
+        /// One service for each connection string name and typed data set that a page registers.
+        /// </summary>
+        private static Dictionary<string, DataService> services = new Dictionary<string, DataService>();
 
         protected DataService(string connectionStringName, DataSet typedDataSet)
         {
@@ -42,9 +45,14 @@ namespace Zentanex.DataService
         public static void Create(System.Web.UI.Page hostPage, string connectionStringName, DataSet typedDataSet)
         {
             currentHostPage = hostPage;
-            if (service == null)
+            DataService service;
+            string key = connectionStringName + "|" + typedDataSet.GetType().FullName + "|" + typedDataSet.DataSetName;
+            lock (services)
             {
-                service = new DataService(connectionStringName, typedDataSet);
+                if (!services.TryGetValue(key, out service))
+                {
+                    service = services[key] = new DataService(connectionStringName, typedDataSet);
+                }
             }
 
             if (hostPage.Request.ContentLength != 0 && hostPage.Request.HttpMethod == "POST")
@@ -53,7 +61,12 @@ namespace Zentanex.DataService
                 byte[] buffer = new byte[hostPage.Request.ContentLength];
                 s.Read(buffer, 0, buffer.Length);
                 DataServicePackage package = DataServicePackage.Create(buffer);
-                DataServicePackage result = service.ProcessMessage(package);
+                DataServicePackage result;
+                // Requests run on several threads; one service answers one at a time.
+                lock (service)
+                {
+                    result = service.ProcessMessage(package);
+                }
                 hostPage.Response.BinaryWrite(result.ToArray());
                 hostPage.Response.End();
             }
@@ -115,7 +128,9 @@ namespace Zentanex.DataService
                     break;
 
                 case "CreateDataSet":
-                    result.Result = dbHelper.CreateDataSet(ConnectionString, package.CommandText, null);
+                    Dictionary<string, object> parameters = package.Result == null ? null :
+                        DataPropertySet.Create(package.Result.AdditionalData as byte[]).ToDictionary(p => p.ColumnName, p => p.Value);
+                    result.Result = dbHelper.CreateDataSet(ConnectionString, package.CommandText, parameters);
                     break;
 
                 case "GetSchema":

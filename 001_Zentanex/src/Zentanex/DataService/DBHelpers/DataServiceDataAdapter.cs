@@ -100,7 +100,7 @@ namespace Zentanex.DataService.DBHelpers
                 schemaTable.Rows.Add(row);
             }
 
-            adpt.Update(schemaTable);
+            UpdateStore();
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace Zentanex.DataService.DBHelpers
                 row.Delete();
             }
 
-            adpt.Update(schemaTable);
+            UpdateStore();
         }
 
         /// <summary>
@@ -159,7 +159,25 @@ namespace Zentanex.DataService.DBHelpers
                 }
             }
 
-            adpt.Update(schemaTable);
+            UpdateStore();
+        }
+
+        /// <summary>
+        /// Sends the pending rows through the adapter. When the database refuses one, the rows it
+        /// has not taken go back to their last accepted values, so a refused change is neither kept
+        /// in memory nor sent again by a later call.
+        /// </summary>
+        private void UpdateStore()
+        {
+            try
+            {
+                adpt.Update(schemaTable);
+            }
+            catch
+            {
+                schemaTable.RejectChanges();
+                throw;
+            }
         }
 
         /// <summary>
