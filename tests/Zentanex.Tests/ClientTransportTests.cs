@@ -75,19 +75,27 @@ namespace Zentanex.Tests
         }
 
         [Fact]
-        public void HttpGetHandsStringBytesAndXmlAndA404RaisesErrorWithTheBody()
+        public void TcpClientDisposedLeavesTheSceneUpdate()
+        {
+            new SocketClient().Dispose();
+            CommunicationManager.CreateInstance().Update();
+        }
+
+        [Fact]
+        public void HttpGetHandsStringBytesAndXmlAndA404AndARefusedConnectionRaiseError()
         {
             string url = "http://127.0.0.1:" + Loopback.StartHttp((path, body) =>
+                path == "/" ? Answer(200, Bytes("root")) :
                 path == "/text" ? Answer(200, Bytes("hello")) :
                 path == "/xml" ? Answer(200, Bytes("<players><player name=\"ann\"/></players>")) :
                 path == "/bytes" ? Answer(200, new byte[] { 1, 2, 3 }) :
                 Answer(404, Bytes("not here")));
             var http = CommunicationManager.CreateInstance().GetHttpClient();
-            string text = null, missing = null;
+            string text = null, missing = null, root = null, refused = null;
             byte[] bytes = null;
             XmlDocument xml = null;
-            HttpRequestErrorEventArgs error = null;
-            EventHandler<HttpRequestErrorEventArgs> onError = (s, e) => error = e;
+            var errors = new List<int>();
+            EventHandler<HttpRequestErrorEventArgs> onError = (s, e) => errors.Add(e.Status);
             http.Error += onError;
             try
             {
@@ -95,7 +103,9 @@ namespace Zentanex.Tests
                 http.BeginGetHttpContent(url + "/bytes", (byte[] b) => bytes = b);
                 http.BeginGetHttpContent(url + "/xml", (XmlDocument d) => xml = d);
                 http.BeginGetHttpContent(url + "/missing", (string s) => missing = s);
-                Loopback.Pump(() => text != null && bytes != null && xml != null && missing != null && error != null);
+                http.BeginGetHttpContent(url, (string s) => root = s);
+                http.BeginGetHttpContent("http://127.0.0.1:" + Loopback.FreePort() + "/", (string s) => refused = s);
+                Loopback.Pump(() => text != null && bytes != null && xml != null && missing != null && root != null && refused != null);
             }
             finally
             {
@@ -105,8 +115,10 @@ namespace Zentanex.Tests
             Assert.Equal("hello", text);
             Assert.Equal(new byte[] { 1, 2, 3 }, bytes);
             Assert.Equal("ann", xml.SelectSingleNode("/players/player/@name").Value);
-            Assert.Equal(404, error.Status);
+            Assert.Equal(new[] { 0, 404 }, errors.OrderBy(status => status));
             Assert.Equal("not here", missing);
+            Assert.Equal("root", root);
+            Assert.Equal("", refused);
         }
 
         [Fact]
@@ -141,7 +153,7 @@ namespace Zentanex.Tests
         private static byte[] HttpBytes(DataServicePackage package)
         {
             var body = package.ToArray();
-            return Bytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n").Concat(body).ToArray();
+            return Bytes("HTTP/1.1 200 OK\r\nSet-Cookie: a=1\r\nSet-Cookie: b=2\r\nContent-Length: " + body.Length + "\r\n\r\n").Concat(body).ToArray();
         }
 
         [Fact]
@@ -156,6 +168,22 @@ namespace Zentanex.Tests
 
             Assert.Equal(new[] { first.ID, second.ID }, packages.Select(p => p.ID));
             Assert.Equal("Players", packages[1].CommandText);
+        }
+
+        [Fact]
+        public void HttpPackageManagerKeepsRepeatedHeadersAndColonsAndJoinsChunks()
+        {
+            var stream = Bytes("HTTP/1.1 200 OK\r\nSet-Cookie: a=1\r\nSet-Cookie: b=2\r\nLocation: http://h/x\r\nTransfer-Encoding: chunked\r\n\r\n" +
+                "3\r\nabc\r\n2\r\nde\r\n0\r\n\r\nHTTP/1.1 204 No Content\r\n\r\n");
+            var manager = new HttpPackageManager();
+
+            Assert.Empty(manager.AddToQueue(stream, 0, 110));
+            var responses = manager.AddToQueue(stream, 110, stream.Length - 110).Cast<HttpResponse>().ToArray();
+
+            Assert.Equal("abcde", responses[0].StringContent);
+            Assert.Equal(" http://h/x", responses[0].Headers["location"]);
+            Assert.Equal(" b=2", responses[0].Headers["set-cookie"]);
+            Assert.Equal(204, responses[1].Status);
         }
 
         [Fact]

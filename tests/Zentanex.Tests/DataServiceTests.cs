@@ -5,6 +5,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using Xunit;
 using Zentanex.DataService;
 using Zentanex.Unity.Communication.Client;
@@ -163,11 +164,22 @@ namespace Zentanex.Tests
             Assert.Contains("Concurrency", update.Result.Message);
             Assert.False(delete.Result.OperationDone);
             Assert.Equal(new object[] { "ann", "bob", "cid" }, Stored().Select(r => r["Name"]));
+            var kept = (DataSet)Send("GetData", "Players", new DataQuery().ToArray()).Result.AdditionalData;
+            Assert.Equal(new object[] { "ann", "bob", "cid" }, kept.Tables[0].Rows.Cast<DataRow>().Select(r => r["Name"]));
 
             Assert.True(Save(RefreshMode.ClientWins, changed).Result.OperationDone);
             Assert.True(Save(RefreshMode.ClientWins, deleted).Result.OperationDone);
             var rows = Stored();
             Assert.Equal(new object[] { "amy", "cid" }, rows.Select(r => r["Name"]));
+        }
+
+        [Fact]
+        public void PackagesNamingATypeOutsideTheirListAreRefused()
+        {
+            var version = new Version(1, 0);
+            Assert.Throws<SerializationException>(() => Send("GetData", "Players", new DataQuery().EqualsTo("Id", version).ToArray()));
+            Assert.Throws<SerializationException>(() => Save(RefreshMode.ClientWins, Entity(EntityState.Changed, new object[] { 1, "ann", 10, true, version })));
+            Assert.Throws<SerializationException>(() => Send("GetSchema", null, new DataSet()));
         }
 
         [Fact]
