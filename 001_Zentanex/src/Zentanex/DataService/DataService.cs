@@ -134,7 +134,6 @@ namespace Zentanex.DataService
                     break;
 
                 case "GetSchema":
-                    new DataSet();
                     StringBuilder dataBuilder = new StringBuilder();
                     StringWriter stringWriter = new StringWriter(dataBuilder);
 
