@@ -25,18 +25,18 @@ namespace Zentanex.Unity.Communication.Client
         private SocketAsyncEventArgs receiveArgs = new SocketAsyncEventArgs();
         private SocketAsyncEventArgs connectArgs = new SocketAsyncEventArgs();
         #endregion
-        #region Client Variables Dicleration
+        #region Client Variables Declaration
         /// <summary>
         /// Holds 1024 bytes per receive. A longer message arrives over several completions and is
         /// joined by the package manager.
         /// </summary>
         private byte[] receiveBuffer = new byte[1024];
         
-        private ManualResetEvent waiteForConnectionSignal = new ManualResetEvent(false);
+        private ManualResetEvent waitForConnectionSignal = new ManualResetEvent(false);
         private PackageManagerBase packageManager;
         private Action connectedCallback;
         #endregion
-        #region SockerStatus Properties
+        #region SocketStatus Properties
         public bool Connected
         {
             get { return clientSocket != null && clientSocket.Connected; }
@@ -72,7 +72,7 @@ namespace Zentanex.Unity.Communication.Client
         {
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // 设置sendArgs的Complete事件处理
-            sendArgs.Completed += new EventHandler<SocketAsyncEventArgs>(sendArg_Completed);
+            sendArgs.Completed += new EventHandler<SocketAsyncEventArgs>(sendArgs_Completed);
             CommunicationManager.SceneUpdate += new EventHandler(CommunicationManager_SceneUpdate);
         }
         #endregion
@@ -193,11 +193,11 @@ namespace Zentanex.Unity.Communication.Client
             sendArgs.SetBuffer(buffer, 0, buffer.Length);
             if (clientSocket.Connected && !clientSocket.SendAsync(sendArgs))
             {
-                sendArg_Completed(this, sendArgs);
+                sendArgs_Completed(this, sendArgs);
             }
         }
 
-        private void sendArg_Completed(object sender, SocketAsyncEventArgs e)
+        private void sendArgs_Completed(object sender, SocketAsyncEventArgs e)
         {
             if (e.SocketError != SocketError.Success)
             {

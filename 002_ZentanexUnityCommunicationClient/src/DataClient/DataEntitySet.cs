@@ -57,12 +57,12 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             }
             this.currentContext.SendMessage(package, (result) => 
             {
-                this.MerageTable(result);
+                this.MergeTable(result);
                 fillAsyncCompleted();
             });
         }
 
-        private void MerageTable(DataServicePackage result)
+        private void MergeTable(DataServicePackage result)
         {
             var keyColumns = this.schemaTable.PrimaryKey.Select(col => col.ColumnName).ToList();
 
@@ -123,7 +123,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             package.Result = new ResultInfo() { AdditionalData = query.ToArray() };
             this.currentContext.SendMessage(package, (result) =>
             {
-                this.MerageTable(result);
+                this.MergeTable(result);
                 fillAsyncCompleted();
             });
         }

@@ -40,7 +40,7 @@ namespace Zentanex.Unity.Communication.Client.Internals
             waitForWWWQueue.Enqueue(callback);
         }
 
-        public static void WaiteThread()
+        public static void WaitThread()
         {
             new ManualResetEvent(true);
         }

@@ -116,19 +116,8 @@ namespace Zentanex.Unity.Communication.Client.Models
             }
             else
             {
-                try
-                {
-                    Dns.GetHostAddresses(ipString);
-
-                    iPAddress = Dns.GetHostAddresses(ipString)
-                        .First(item => item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
-                        );
-
-                }
-                catch (System.Net.Sockets.SocketException sex)
-                {
-                    throw sex;
-                }
+                iPAddress = Dns.GetHostAddresses(ipString)
+                    .First(item => item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             }
 
             int port = int.Parse(portNo);
@@ -174,21 +163,21 @@ namespace Zentanex.Unity.Communication.Client.Models
             string[] addrs = Url.Remove(0, 7).Split('/');
 
             string host = addrs[0];
-            string relateAddr = "/" + string.Join("/", addrs.Skip(1).ToArray());
+            string relativeAddress = "/" + string.Join("/", addrs.Skip(1).ToArray());
 
-            string format = "";
+            string methodName = "";
 
             switch (Method)
             {
                 case WebRequestMethods.Post:
-                    format = "POST";
+                    methodName = "POST";
                     break;
                 case WebRequestMethods.Get:
-                    format = "GET";
+                    methodName = "GET";
                     break;
             }
 
-            this.requestLine = string.Format(this.RequestLine, format, relateAddr);
+            this.requestLine = string.Format(this.RequestLine, methodName, relativeAddress);
 
             Headers["Host"] = host;
             Headers["Content-Length"] = Data.Length.ToString();
