@@ -32,37 +32,9 @@ namespace Zentanex.Unity.Communication.Client.DataClient
 
         internal DataSet dsSchema = new DataSet();
 
-        private EventHandler<ErrorEventArgs> errorHandler;
-
         private Dictionary<Guid, Action<DataServicePackage>> callbackList = new Dictionary<Guid, Action<DataServicePackage>>();
 
-        public event EventHandler<ErrorEventArgs> Error
-        {
-            add
-            {
-                EventHandler<ErrorEventArgs> eventHandler = this.errorHandler;
-                EventHandler<ErrorEventArgs> eventHandler2;
-                do
-                {
-                    eventHandler2 = eventHandler;
-                    EventHandler<ErrorEventArgs> value2 = (EventHandler<ErrorEventArgs>)Delegate.Combine(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ErrorEventArgs>>(ref this.errorHandler, value2, eventHandler2);
-                }
-                while (eventHandler != eventHandler2);
-            }
-            remove
-            {
-                EventHandler<ErrorEventArgs> eventHandler = this.errorHandler;
-                EventHandler<ErrorEventArgs> eventHandler2;
-                do
-                {
-                    eventHandler2 = eventHandler;
-                    EventHandler<ErrorEventArgs> value2 = (EventHandler<ErrorEventArgs>)Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ErrorEventArgs>>(ref this.errorHandler, value2, eventHandler2);
-                }
-                while (eventHandler != eventHandler2);
-            }
-        }
+        public event EventHandler<ErrorEventArgs> Error;
 
         internal Queue PackageQueue
         {
@@ -81,35 +53,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
         /// </summary>
         public bool SchemaLoaded { get; set; }
 
-        private EventHandler schemaLoadCompletedHandler;
-
-        public event EventHandler SchemaLoadCompleted
-        {
-            add
-            {
-                EventHandler eventHandler = this.schemaLoadCompletedHandler;
-                EventHandler eventHandler2;
-                do
-                {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.schemaLoadCompletedHandler, value2, eventHandler2);
-                }
-                while (eventHandler != eventHandler2);
-            }
-            remove
-            {
-                EventHandler eventHandler = this.schemaLoadCompletedHandler;
-                EventHandler eventHandler2;
-                do
-                {
-                    eventHandler2 = eventHandler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.schemaLoadCompletedHandler, value2, eventHandler2);
-                }
-                while (eventHandler != eventHandler2);
-            }
-        }
+        public event EventHandler SchemaLoadCompleted;
 
         private Dictionary<string, DataEntitySet> tables;
 
@@ -139,7 +83,6 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             dataServicePackage.Command = "GetSchema";
             this.httpClient = HttpClient.CreateInstance();
             this.httpClient.Error += new EventHandler<HttpRequestErrorEventArgs>(this.httpClient_Error);
-            DataServicePackage data = dataServicePackage;
             Action<DataServicePackage> callback = delegate(DataServicePackage response)
             {
                 StringReader stringReader = new StringReader(response.Result.AdditionalData.ToString());
@@ -155,12 +98,12 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                     this.tables.Add(dataTable.TableName, new DataEntitySet(this, dataTable, false));
                 }
                 this.SchemaLoaded = true;
-                if (this.schemaLoadCompletedHandler != null)
+                if (this.SchemaLoadCompleted != null)
                 {
-                    this.schemaLoadCompletedHandler(this, new EventArgs());
+                    this.SchemaLoadCompleted(this, new EventArgs());
                 }
             };
-            this.SendMessage(data, callback);
+            this.SendMessage(dataServicePackage, callback);
         }
 
         private void httpClient_Error(object sender, HttpRequestErrorEventArgs e)
@@ -182,9 +125,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
         public void SendMessage(Guid packageID, DataServicePackage package, Action<DataServicePackage> callback)
         {
             package.ID = packageID;
-            HttpClient httpClient = this.httpClient;
-            IMessage data = package;
-            Action<HttpResponse> callback2 = delegate(HttpResponse response)
+            Action<HttpResponse> responseCallback = delegate(HttpResponse response)
             {
                 if (callback != null)
                 {
@@ -192,7 +133,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                     callback(result);
                 }
             };
-            httpClient.BeginPost(url, data, callback2);
+            this.httpClient.BeginPost(url, package, responseCallback);
         }
 
         /// <summary>
@@ -245,9 +186,9 @@ namespace Zentanex.Unity.Communication.Client.DataClient
         /// <param name="message"></param>
         protected void RaiseError(string message)
         {
-            if (this.errorHandler != null)
+            if (this.Error != null)
             {
-                this.errorHandler(this, new ErrorEventArgs
+                this.Error(this, new ErrorEventArgs
                 {
                     Message = message
                 });
