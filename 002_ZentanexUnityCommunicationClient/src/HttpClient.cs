@@ -71,11 +71,8 @@ namespace Zentanex.Unity.Communication.Client
             // until earlier ones finish.
             while (ThreadManager.CurrentThreadCount < ThreadManager.MaxThreadCount && requestQueue.Count != 0)
             {
-                var temp = (requestQueue.Dequeue() as HttpRequest);
-                var currentRequest = temp;
-                Action<HttpResponse> requestCallback = null;
-                if (requestCallback == null)
-                    requestCallback = result =>
+                var currentRequest = requestQueue.Dequeue() as HttpRequest;
+                Action<HttpResponse> requestCallback = result =>
                                           {
                                               // Any status other than 200 raises Error. Only
                                               // String requests still get their callback, with the
@@ -133,7 +130,7 @@ namespace Zentanex.Unity.Communication.Client
                 // The request is sent first and only then tracked and counted, so it occupies a
                 // slot until it reports Finished.
                 currentRequest.SendRequestAsync(requestCallback);
-                requests.Add(temp as HttpRequest);
+                requests.Add(currentRequest);
                 ThreadManager.CurrentThreadCount++;
             }
         }

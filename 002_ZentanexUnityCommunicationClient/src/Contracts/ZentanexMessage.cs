@@ -32,42 +32,42 @@ namespace Zentanex.Unity.Communication.Client.Contracts
                 bw.Write(prop.Key);
                 if (prop.Value is byte)
                 {
-                    bw.Write((byte)0);
+                    bw.Write((byte)DataTypes.BYTE);
                     bw.Write((byte)prop.Value);
                 }
                 else if (prop.Value is bool)
                 {
-                    bw.Write((byte)1);
+                    bw.Write((byte)DataTypes.BOOL);
                     bw.Write((bool)prop.Value);
                 }
                 else if (prop.Value is short)
                 {
-                    bw.Write((byte)2);
+                    bw.Write((byte)DataTypes.SHORT);
                     bw.Write((short)prop.Value);
                 }
                 else if (prop.Value is int)
                 {
-                    bw.Write((byte)3);
+                    bw.Write((byte)DataTypes.INT);
                     bw.Write((int)prop.Value);
                 }
                 else if (prop.Value is long)
                 {
-                    bw.Write((byte)4);
+                    bw.Write((byte)DataTypes.LONG);
                     bw.Write((long)prop.Value);
                 }
                 else if (prop.Value is float)
                 {
-                    bw.Write((byte)5);
+                    bw.Write((byte)DataTypes.FLOAT);
                     bw.Write((float)prop.Value);
                 }
                 else if (prop.Value is double)
                 {
-                    bw.Write((byte)6);
+                    bw.Write((byte)DataTypes.DOUBLE);
                     bw.Write((double)prop.Value);
                 }
                 else if (prop.Value is string)
                 {
-                    bw.Write((byte)7);
+                    bw.Write((byte)DataTypes.STRING);
                     bw.Write(prop.Value.ToString());
                 }
                 else
@@ -79,10 +79,7 @@ namespace Zentanex.Unity.Communication.Client.Contracts
             ms.Close();
             bw.Close();
 
-            byte[] b0 = BitConverter.GetBytes((short)buffer.Length);
-            byte[] b1 = b0.Concat(buffer).ToArray();
-
-            return b1;
+            return BitConverter.GetBytes((short)buffer.Length).Concat(buffer).ToArray();
         }
 
         protected override void FillProperties(byte[] buffer)
@@ -121,8 +118,7 @@ namespace Zentanex.Unity.Communication.Client.Contracts
                                 this.Properties.Add(key, br.ReadDouble());
                                 break;
                             case DataTypes.STRING:
-                               string  s = br.ReadString();
-                                this.Properties.Add(key, s);
+                                this.Properties.Add(key, br.ReadString());
                                 break;
                         }
                     }

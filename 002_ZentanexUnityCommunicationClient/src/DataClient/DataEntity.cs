@@ -137,10 +137,10 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                 {
                     dataEntity.tableName = binaryReader.ReadString();
                     dataEntity.state = (EntityState)binaryReader.ReadByte();
-                    int num = binaryReader.ReadInt32();
-                    byte[] array = new byte[num];
-                    binaryReader.Read(array, 0, num);
-                    dataEntity.properties = DataPropertySet.Create(array);
+                    int length = binaryReader.ReadInt32();
+                    byte[] propertiesBuffer = new byte[length];
+                    binaryReader.Read(propertiesBuffer, 0, length);
+                    dataEntity.properties = DataPropertySet.Create(propertiesBuffer);
                 }
             }
             return dataEntity;
@@ -159,9 +159,9 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                 {
                     binaryWriter.Write(this.tableName);
                     binaryWriter.Write((byte)this.state);
-                    byte[] array = this.properties.ToArray();
-                    binaryWriter.Write(array.Length);
-                    binaryWriter.Write(array, 0, array.Length);
+                    byte[] propertiesBuffer = this.properties.ToArray();
+                    binaryWriter.Write(propertiesBuffer.Length);
+                    binaryWriter.Write(propertiesBuffer, 0, propertiesBuffer.Length);
                 }
                 result = memoryStream.ToArray();
             }

@@ -160,7 +160,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 Type = QueryType.EqualsTo,
                 Key = key,
-                Value = value as Object,
+                Value = value,
                 TypeName = typeof(T).Name
             });
             return this;
@@ -179,7 +179,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 Type = QueryType.NotEqualsTo,
                 Key = key,
-                Value = value as Object,
+                Value = value,
                 TypeName = typeof(T).Name
             });
             return this;
@@ -198,7 +198,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 Type = QueryType.GreaterThan,
                 Key = key,
-                Value = value as Object,
+                Value = value,
                 TypeName = typeof(T).Name
             });
             return this;
@@ -217,7 +217,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 Type = QueryType.GreaterThanOrEqualsTo,
                 Key = key,
-                Value = value as Object,
+                Value = value,
                 TypeName = typeof(T).Name
             });
             return this;
@@ -236,7 +236,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 Type = QueryType.SmallerThan,
                 Key = key,
-                Value = value as Object,
+                Value = value,
                 TypeName = typeof(T).Name
             });
             return this;
@@ -255,7 +255,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 Type = QueryType.SmallerThanOrEqualsTo,
                 Key = key,
-                Value = value as Object,
+                Value = value,
                 TypeName = typeof(T).Name
             });
             return this;
@@ -364,8 +364,8 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                         QueryData qd = QueryData.Create(buf);
                         query.queries.Add(qd);
                     }
-                    Int32 length2 = reader.ReadInt32();
-                    for (Int32 i = 0; i < length2; i++)
+                    Int32 mergedCount = reader.ReadInt32();
+                    for (Int32 i = 0; i < mergedCount; i++)
                     {
                         Int32 length = reader.ReadInt32();
                         byte[] buf = new byte[length];
@@ -385,7 +385,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 using (BinaryWriter writer = new BinaryWriter(mStream))
                 {
-                    writer.Write((queries.Count));
+                    writer.Write(queries.Count);
                     foreach (QueryData qd in this.queries)
                     {
                         byte[] buf = qd.ToArray();

@@ -23,8 +23,7 @@ namespace Zentanex.Unity.Communication.Client.Internals
 
         public HttpRequest GetRequest(string url)
         {
-            HttpRequest hr = null;
-            hr = httpRequests.FirstOrDefault(r => !r.IsSendingMessage);
+            HttpRequest hr = httpRequests.FirstOrDefault(r => !r.IsSendingMessage);
             if (hr != null)
             {
                 hr.Url = url;

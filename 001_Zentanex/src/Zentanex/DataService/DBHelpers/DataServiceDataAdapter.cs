@@ -197,13 +197,11 @@ namespace Zentanex.DataService.DBHelpers
 
                 if (keys.Count() == 0)
                 {
-                    keys = entity.Properties.Cast<DataProperty>();
+                    keys = entity.Properties;
                 }
 
                 foreach (var key in keys)
                 {
-                    string columnName = key.ColumnName;
-                    object originalValue = key.OriginalValue;
                     // Equals is called on the boxed column value, so a cell and an original value
                     // of different CLR types never match, even when the numbers are the same.
                     dynRows = dynRows.Where(row => row[key.ColumnName].Equals(key.OriginalValue));
@@ -233,7 +231,7 @@ namespace Zentanex.DataService.DBHelpers
             foreach (DataQuery innerQuery in query.MergedQueries)
             {
                 IEnumerable<DataRow> innerRows = QueryRows(innerQuery);
-                System.Data.DataTable inner = schemaTable.Clone();
+                DataTable inner = schemaTable.Clone();
                 innerRows.CopyToDataTable(inner, LoadOption.OverwriteChanges);
                 target.Merge(inner);
             }
