@@ -16,13 +16,13 @@ namespace Zentanex.Unity.Communication.Client.DataClient
             {
                 byte[] buffer = messageQueue.ToArray();
                 string s = Encoding.UTF8.GetString(buffer);
-                int i0 = s.IndexOf("\r\n\r\n");
-                if (i0 == -1)
+                int headersEnd = s.IndexOf("\r\n\r\n");
+                if (headersEnd == -1)
                 {
                     break;
                 }
 
-                TextReader tr = new StringReader(s.Substring(0, i0));
+                TextReader tr = new StringReader(s.Substring(0, headersEnd));
                 string line = tr.ReadLine();
 
                 HttpResponse response = new HttpResponse();
@@ -36,7 +36,7 @@ namespace Zentanex.Unity.Communication.Client.DataClient
                         response.Headers[line.Substring(0, line.IndexOf(':')).ToLower()] = line.Substring(line.IndexOf(':') + 1);
                 }
                 byte[] body;
-                int end = HttpPackageManager.ReadBody(buffer, i0 + 4, response.Headers, out body);
+                int end = HttpPackageManager.ReadBody(buffer, headersEnd + 4, response.Headers, out body);
                 if (end == -1)
                 {
                     break;

@@ -96,7 +96,7 @@ namespace Zentanex.Unity.Communication.Client.Models
             string host = addrs[0];
 
             string ipString = "";
-            IPAddress iPAddress;
+            IPAddress ipAddress;
             string portNo = "";
 
             if (host.Contains(':'))
@@ -112,11 +112,11 @@ namespace Zentanex.Unity.Communication.Client.Models
 
             if (Regex.IsMatch(ipString,"\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}"))
             {
-                iPAddress = IPAddress.Parse(ipString);
+                ipAddress = IPAddress.Parse(ipString);
             }
             else
             {
-                iPAddress = Dns.GetHostAddresses(ipString)
+                ipAddress = Dns.GetHostAddresses(ipString)
                     .First(item => item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             }
 
@@ -154,7 +154,7 @@ namespace Zentanex.Unity.Communication.Client.Models
                 socketClient.Disconnect();
             };
 
-            socketClient.Connect(iPAddress, port);
+            socketClient.Connect(ipAddress, port);
             this.IsSendingMessage = true;
         }
 
